@@ -622,6 +622,8 @@ namespace PvBorderless
                 foreach (var bd in backdrops.Values.ToList()) Native.ShowWindow(bd.Handle, Native.SW_HIDE);
             }
             catch { }
+            try { MouseSpeed.Restore(); }
+            catch { }
             try
             {
                 foreach (var kv in mutedPids.ToList()) if (kv.Value) AudioMute.Set(kv.Key, false, PathOfPid(kv.Key));
