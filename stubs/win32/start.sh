@@ -7,6 +7,7 @@ here="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
 exe_dir="${PVB_EXE_DIR:-$here/../../src/bin/Debug/net48}"
 export PVB_DESKTOP="${PVB_DESKTOP:-/tmp/pvb-desktop.txt}"
 export MONO_IOMAP=all
+export PATH="$here:$PATH"   # explorer.exe: the shell stand-in
 [ -e "$PVB_DESKTOP" ] || cp "$here/desktop.txt" "$PVB_DESKTOP"
 
 # Each game's exe under \tmp\pvb-games: a script that, when started, opens a fresh window of its game
