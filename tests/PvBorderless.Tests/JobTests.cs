@@ -232,6 +232,11 @@ namespace PvBorderless.Tests
                 Assert.True(bd.Visible);
                 app.Switch("barsSwitch", false);
                 Assert.True(bd.IsDisposed);
+                app.Switch("barsSwitch", true);
+                bd = app.Get<Dictionary<IntPtr, Backdrop>>("backdrops")[g];
+                Desk.Remove(g);                               // the game closes
+                app.Tick();
+                Assert.True(bd.IsDisposed);
             }
         }
 
@@ -263,7 +268,7 @@ namespace PvBorderless.Tests
         [Fact]
         public void MouseLock_HotKeyFlipsIt_EscHeldReleases_AClickLocksAgain()
         {
-            var (g, _, _) = Game("Lock");
+            var (g, o, _) = Game("Lock");
             using (var app = new App(false, Reg("Lock", p => { p.LockMouse = true; p.SizeMode = 1; p.W = 800; p.H = 600; })))
             {
                 app.Tick();
@@ -283,6 +288,13 @@ namespace PvBorderless.Tests
                 Assert.Equal("none", Desk.Get("clip"));
                 Desk.Set("button", "down");
                 Eventually(() => Desk.Get("clip") == "560,240,1360,840");
+
+                app.Call("ReleaseMouse");                     // released, then another window comes forward
+                Desk.Set("foreground", Desk.Hex(o));
+                app.Tick();
+                Desk.Set("foreground", Desk.Hex(g));
+                app.Tick();
+                Assert.Equal("560,240,1360,840", Desk.Get("clip"));
             }
         }
 
