@@ -189,6 +189,22 @@ namespace PvBorderless.Tests
         }
 
         [Fact]
+        public void Monitor_TheGamesOwnOrAChosenOne()
+        {
+            IntPtr h = Desk.Hwnd();
+            string exe = Desk.Exe("Second");
+            Desk.Write(Desk.Window(h, Desk.Pid(), exe, "Second", "2200,100,3000,700"), "monitor\tDisplay 1\t1920,0,3840,1080\t1920,0,3840,1040");
+            using (var app = new App(false, new Profile { Exe = exe }))
+            {
+                app.Auto();
+                Assert.Equal("1920,0,3840,1080", Desk.Win(h)[8]);   // the monitor it is on
+                app.Get<ComboBox>("monitorBox").SelectedIndex = 1;  // Display 0
+                Assert.Equal("0,0,1920,1080", Desk.Win(h)[8]);
+                Assert.Contains("Monitor=Display 0", File.ReadAllText(Paths.Of("profiles.txt")));
+            }
+        }
+
+        [Fact]
         public void Topmost_OnlyWhileInFront_AndAFramedGameKeepsItsPlace()
         {
             var (g, o, _) = Game("Top");
