@@ -16,7 +16,7 @@ namespace PvBorderless
         public const uint SWP_NOSIZE = 0x1, SWP_NOMOVE = 0x2, SWP_NOZORDER = 0x4, SWP_NOACTIVATE = 0x10,
                           SWP_FRAMECHANGED = 0x20, SWP_NOOWNERZORDER = 0x200, SWP_NOSENDCHANGING = 0x400;
         public const int HWND_TOPMOST = -1, HWND_NOTOPMOST = -2, HWND_BROADCAST = 0xFFFF;
-        public const int SW_HIDE = 0, SW_SHOWNOACTIVATE = 4, SW_RESTORE = 9;
+        public const int SW_HIDE = 0, SW_RESTORE = 9;
         public const uint MONITOR_DEFAULTTONEAREST = 2;
         public const uint GW_OWNER = 4;
         public const int DWMWA_USE_IMMERSIVE_DARK_MODE = 20, DWMWA_CLOAKED = 14;
