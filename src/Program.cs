@@ -38,7 +38,13 @@ namespace PvBorderless
 
             CursorHider.ResetAtStartup();
             Gamma.RecoverAtStartup();
-            Application.Run(new MainForm(inTray));
+            // The loop runs with no main form and ends when the form closes: a tray start never
+            // shows the form, and Mono's Windows Forms fires no timer of a main form that has not
+            // loaded. SetVisibleCore keeps a tray start hidden.
+            var form = new MainForm(inTray);
+            form.FormClosed += (s, e) => Application.ExitThread();
+            form.Visible = true;
+            Application.Run();
             GC.KeepAlive(mutex);
         }
 
