@@ -64,6 +64,20 @@ namespace PvBorderless.Tests
                 Assert.True(app.Get<NotifyIcon>("tray").Visible);
                 Assert.Equal("0x4003\t0x42", Desk.Get("hotkey", "1"));   // Ctrl+Alt+B
             }
+            // Started with --tray as the logon entry does, on its own desktop file, the program runs
+            // its timers: the registered game is made borderless, kept awake and its mouse locked.
+            File.WriteAllLines(Paths.Of("profiles.txt"), new[] { Reg("Lister", p => p.LockMouse = true).Serialize(null) });
+            string desk = Desk.FileName + ".tray";
+            File.Copy(Desk.FileName, desk, true);
+            var start = new ProcessStartInfo("mono", "\"" + typeof(MainForm).Assembly.Location + "\" --tray") { UseShellExecute = false };
+            start.EnvironmentVariables["PVB_DESKTOP"] = desk;
+            using (var tray = Process.Start(start))
+                try
+                {
+                    Eventually(() => new[] { Full.Replace(' ', '\t'), "clip\t0,0,1920,1080", "execution\t0x80000003" }
+                                     .All(File.ReadAllText(desk).Contains), pump: false);
+                }
+                finally { tray.Kill(); }
         }
 
         [Fact]
