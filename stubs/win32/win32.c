@@ -1026,6 +1026,7 @@ BOOL PeekMessageW(MSG *m, HANDLE h, UINT min, UINT max, UINT remove)
 int GetMessageW(MSG *m, HANDLE h, UINT min, UINT max)
 {
     pid_t me = gettid();
+    DWORD start = ticks();
     enter();
     for (;;)
     {
@@ -1038,14 +1039,16 @@ int GetMessageW(MSG *m, HANDLE h, UINT min, UINT max)
             memmove(q->m, q->m + 1, --q->n * sizeof *q->m);
             break;
         }
-        if (!proc) { pthread_cond_wait(&cv, &mu); continue; }
-        keys(proc);
+        /* A WM_NULL after half a second with nothing queued gives the caller control back now and
+         * then, so Mono can end the thread when the process exits (ExitProcess does that on Windows). */
+        if (ticks() - start >= 500) { *m = (MSG){ 0 }; break; }
+        if (proc) keys(proc);
         if (q->n) continue;
         clock_gettime(CLOCK_REALTIME, &t);
-        t.tv_nsec += 20000000;
+        t.tv_nsec += proc ? 20000000 : 500000000;
         if (t.tv_nsec >= 1000000000) { t.tv_sec++; t.tv_nsec -= 1000000000; }
         pthread_cond_timedwait(&cv, &mu, &t);
-        load();
+        if (proc) load();
     }
     leave();
     return m->message != 0x12;                                                    /* WM_QUIT */
