@@ -583,6 +583,15 @@ namespace PvBorderless.Tests
                 Assert.Equal(Framed, Frame(behind));
                 Assert.Null(Desk.Get("hotkey", "1"));
             }
+            // The program itself, crashing on a profile its list can't draw, ends by itself with exit code 1.
+            File.WriteAllLines(Paths.Of("profiles.txt"), new[] { "Exe=C:\\Old\\Ol\0d.exe" });
+            string desk = Desk.FileName + ".crash";
+            File.Copy(Desk.FileName, desk, true);
+            var start = new ProcessStartInfo("mono", "\"" + typeof(MainForm).Assembly.Location + "\"") { UseShellExecute = false, RedirectStandardError = true };
+            start.EnvironmentVariables["PVB_DESKTOP"] = desk;
+            using (var crashed = Process.Start(start))
+                try { Assert.True(crashed.WaitForExit(20000)); Assert.Equal(1, crashed.ExitCode); }
+                finally { if (!crashed.HasExited) crashed.Kill(); }
         }
     }
 }
