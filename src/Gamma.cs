@@ -27,8 +27,8 @@ namespace PvBorderless
             // A device never touched counts as gamma 1, so Set(d, 1) on an untouched monitor does
             // nothing.
             current.TryGetValue(device, out float prev); if (!current.ContainsKey(device)) prev = 1;
-            // NaN marks a failed restore or a forgotten device; NaN never compares equal, so such
-            // a device is always retried.
+            // NaN marks a failed restore; NaN never compares equal, so such a device is always
+            // retried.
             if (!float.IsNaN(prev) && Math.Abs(prev - g) < 0.001f) return;                 // already applied
             // After a failed restore, retries wait 2000 ms; the subtraction keeps working across a
             // TickCount wrap.
@@ -135,9 +135,9 @@ namespace PvBorderless
         // Release without restoring — doesn't fight anyone who changed gamma externally
         public static void Forget()
         {
-            // Marking devices NaN keeps them in current, so a later RestoreAll or Set will still
-            // try them.
-            foreach (var k in original.Keys.ToList()) current[k] = float.NaN;
+            // Devices are dropped with their originals and snapshot, so neither RestoreAll nor the
+            // next start writes a stale ramp back; a later Set records a new original.
+            original.Clear(); current.Clear(); SaveOriginals();
         }
     }
 }

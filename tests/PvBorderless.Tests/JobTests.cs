@@ -440,7 +440,27 @@ namespace PvBorderless.Tests
                 app.Key(6);
                 Assert.Equal((1f, Identity), (app.Profile(reg.Exe).Gamma, Desk.Get("gamma", "Display 0")));
                 Assert.False(File.Exists(Paths.Of("gamma-restore.txt")));
+
+                // After a display change the ramps are not ours: one that another program set stays.
+                app.Key(4);
+                OtherRamp(200);
+                app.Call("OnDisplayChanged", null, EventArgs.Empty);
+                App.Pump(50);
+                Desk.Set("foreground", Desk.Hex(o));
+                app.Tick();
+                Assert.Equal("0,12800,25600,38400,51000", Desk.Get("gamma", "Display 0"));
+                OtherRamp(257);                                           // identity again
             }
+        }
+
+        // Another program's ramp on the monitor, through the gdi32 calls that Gamma makes: step × index.
+        static void OtherRamp(int step)
+        {
+            var gdi = typeof(Gamma).GetMethods(BindingFlags.NonPublic | BindingFlags.Static);
+            object Call(string name, params object[] args) => gdi.First(m => m.Name == name).Invoke(null, args);
+            object dc = Call("CreateDC", null, "Display 0", null, IntPtr.Zero);
+            Call("SetDeviceGammaRamp", dc, Enumerable.Range(0, 768).Select(i => (ushort)(i % 256 * step)).ToArray());
+            Call("DeleteDC", dc);
         }
 
         [Fact]
