@@ -622,6 +622,12 @@ namespace PvBorderless
                 foreach (var bd in backdrops.Values.ToList()) Native.ShowWindow(bd.Handle, Native.SW_HIDE);
             }
             catch { }
+            try { Borderless.Clip(IntPtr.Zero, null); }
+            catch { }
+            try { CursorHider.Show(); }
+            catch { }
+            try { Gamma.RestoreAll(); }
+            catch { }
             try { MouseSpeed.Restore(); }
             catch { }
             try

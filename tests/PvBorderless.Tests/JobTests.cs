@@ -592,6 +592,7 @@ namespace PvBorderless.Tests
                 Program.EmergencyCleanup();
                 Eventually(() => Desk.Get("mute", pid.ToString()) == "0");
                 Assert.Equal(("0x14CF0000", "0x14CF0000", "10"), (Desk.Win(front)[6], Desk.Win(behind)[6], Desk.Get("mousespeed")));
+                Assert.Equal(("none", "shown", Identity), (Desk.Get("clip"), Desk.Get("cursors"), Desk.Get("gamma", "Display 0")));
 
                 app.Call("ApplyTo", behind, Desk.Exe("Behind"), true);
                 Desk.Edit(behind, 6, "0x14CF0000");               // a display change put the frame back
