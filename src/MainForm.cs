@@ -70,6 +70,7 @@ namespace PvBorderless
         private readonly HashSet<IntPtr> manualRestored = new HashSet<IntPtr>();
         private bool scalerUnsupportedShown;
         private bool saveErrorShown;
+        private bool profilesUnread, appSettingsUnread;   // read failed at start: the file is not overwritten
         private bool cleanedUp;
         private bool exiting;
         private bool trayTipShown;
@@ -1629,7 +1630,7 @@ namespace PvBorderless
                         if (i > 0) kv[line.Substring(0, i)] = line.Substring(i + 1);
                     }
             }
-            catch { }
+            catch { appSettingsUnread = true; }
             int v;
             String s;
             // Values read from the file are clamped to the ranges of the controls. Missing or
@@ -1651,7 +1652,7 @@ namespace PvBorderless
             if (loadingApp) return;
             try
             {
-                File.WriteAllLines(appSettingsPath, new[]
+                if (!appSettingsUnread) File.WriteAllLines(appSettingsPath, new[]
                 {
                     "MiniSize=" + miniSizeBox.SelectedIndex,
                     "MiniCorner=" + miniCornerBox.SelectedIndex,
@@ -1822,7 +1823,7 @@ namespace PvBorderless
 
             String[] lines;
             try { lines = File.ReadAllLines(profilePath, Encoding.UTF8); }
-            catch { return; }
+            catch { profilesUnread = true; return; }
 
             foreach (String line in lines)
             {
@@ -1850,6 +1851,7 @@ namespace PvBorderless
 
             try
             {
+                if (profilesUnread) throw new IOException("起動時に読めなかった " + profilePath + " は上書きしません。");
                 File.WriteAllLines(profilePath, lines, Encoding.UTF8);
             }
             catch (Exception ex)

@@ -142,6 +142,11 @@ namespace PvBorderless.Tests
                 app.Get<ComboBox>("sizeBox").SelectedIndex = 1;
                 app.Get<NumericUpDown>("wBox").Value = 800;
                 Assert.Equal("0x140A0000 0x00000008 560,180,1360,900", Frame(g));   // topmost: it is in front
+                // A start that can't read profiles.txt leaves it as it is.
+                using (File.Open(Paths.Of("profiles.txt"), FileMode.Open, FileAccess.Read, FileShare.None)) app = app.Restart();
+                app.Set("saveErrorShown", true);                                     // no dialog waits on the test
+                app.Select(g);
+                app.Get<FluentButton>("addBtn").PerformClick();
 
                 app = app.Restart();
                 var p = app.Profile(key);
@@ -410,6 +415,9 @@ namespace PvBorderless.Tests
                 Assert.Equal("小窓", app.Windows.Badge(app.Windows.Items.Cast<WinItem>().First(w => w.Handle == g)));
                 app.Key(3);
                 Assert.Equal("0x14CF0000 0x00000100 300,150,1596,917", Frame(g));
+                // A start that can't read settings.txt leaves it as it is.
+                using (File.Open(Paths.Of("settings.txt"), FileMode.Open, FileAccess.Read, FileShare.None)) app = app.Restart();
+                app.Get<ComboBox>("miniSizeBox").SelectedIndex = 2;
                 app = app.Restart();
                 Assert.Equal((0, 3, 50m, true), (app.Get<ComboBox>("miniSizeBox").SelectedIndex, app.Get<ComboBox>("miniCornerBox").SelectedIndex,
                                                  app.Get<NumericUpDown>("miniOpacityBox").Value, app.Get<ToggleSwitch>("miniClickSwitch").Checked));
