@@ -71,6 +71,7 @@ namespace PvBorderless
             Native.PostThreadMessage(threadId, Native.WM_QUIT, IntPtr.Zero, IntPtr.Zero);
             thread.Join(500);
             thread = null;
+            threadId = 0;
         }
 
         // Flip the hook with zero latency (the message distinguishes install/remove).
