@@ -18,10 +18,10 @@ namespace PvBorderless
         /// Replaced as a whole array rather than edited in place, so the hook thread always reads a
         /// complete list.
         /// </summary>
-        public volatile nint[] BlockedWindows = new nint[0];
+        public volatile IntPtr[] BlockedWindows = new IntPtr[0];
         public Action EscHeld;                 // raised (on the hook thread) when Esc is held a second
         private readonly Dictionary<int, int> winLast = new Dictionary<int, int>();
-        private nint hook = IntPtr.Zero;
+        private IntPtr hook = IntPtr.Zero;
         private readonly Dictionary<int, int> winState = new Dictionary<int, int>();
         private bool escDown;                 // tracking a physical Esc hold
         private bool escFired;                // …and already fired the toggle
@@ -84,11 +84,11 @@ namespace PvBorderless
         // else gets the Win keystroke passed through untouched.
         private bool ShouldBlockWinKey()
         {
-            nint fg = Native.GetForegroundWindow();
+            IntPtr fg = Native.GetForegroundWindow();
             return fg != IntPtr.Zero && Array.IndexOf(BlockedWindows, fg) >= 0;
         }
 
-        private nint Callback(int code, IntPtr wParam, nint lParam)
+        private IntPtr Callback(int code, IntPtr wParam, IntPtr lParam)
         {
             if (code >= 0)
             {

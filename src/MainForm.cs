@@ -1558,7 +1558,7 @@ namespace PvBorderless
         }
 
         // Windows キーを抑止する窓（小窓と手動で戻した窓は除く）
-        nint[] WinKeyBlockedWindows()
+        IntPtr[] WinKeyBlockedWindows()
         {
             System.Collections.Generic.List<IntPtr> list = new System.Collections.Generic.List<IntPtr>();
             foreach (KeyValuePair<IntPtr, String> kv in exeOfWindow)
