@@ -27,8 +27,8 @@ namespace PvBorderless
         private readonly List<Label> titles = new List<Label>();
         private readonly List<Label> subs = new List<Label>();
         private readonly NotifyIcon tray = new NotifyIcon();
-        private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
-        private readonly System.Windows.Forms.Timer fastTimer = new System.Windows.Forms.Timer();
+        private readonly Timer timer = new Timer();
+        private readonly Timer fastTimer = new Timer();
         private readonly string profilePath = Paths.Of("profiles.txt");
         private readonly String appSettingsPath = Paths.Of("settings.txt");
         private readonly Dictionary<String, Profile> autoExes = new Dictionary<String, Profile>(StringComparer.OrdinalIgnoreCase);
@@ -43,7 +43,7 @@ namespace PvBorderless
         private readonly ToggleSwitch muteSwitch = new ToggleSwitch("他の窓に切り替えたら音を消す");
         private readonly ToggleSwitch winKeySwitch = new ToggleSwitch("ゲーム中は Windows キーを無効にする");
         private readonly ToggleSwitch cursorSwitch = new ToggleSwitch("マウスを動かさないとカーソルを隠す");
-        private System.Drawing.Point lastCursor;
+        private Point lastCursor;
         private DateTime lastMove = DateTime.Now;
         private readonly ToggleSwitch borderSwitch = new ToggleSwitch("枠を外す（オフにすると他の機能だけ使う）");
         private readonly ToggleSwitch posSwitch = new ToggleSwitch("ウィンドウの位置と大きさを覚える");
@@ -78,9 +78,9 @@ namespace PvBorderless
         private bool dpiTipShown;
         private bool hookOn = false;
         private bool syncing;
-        private System.IntPtr lastCheckedFg = System.IntPtr.Zero;
-        private System.IntPtr lastFgForHook = System.IntPtr.Zero;
-        Dictionary<System.Int32, String> pidPath = new Dictionary<System.Int32, String>();
+        private IntPtr lastCheckedFg = IntPtr.Zero;
+        private IntPtr lastFgForHook = IntPtr.Zero;
+        Dictionary<int, String> pidPath = new Dictionary<int, String>();
         private string failedHotkeys;
         private readonly HashSet<IntPtr> rekeyChecked = new HashSet<IntPtr>();
         private readonly Dictionary<IntPtr, int> topRetryAt = new Dictionary<IntPtr, int>();
@@ -93,7 +93,7 @@ namespace PvBorderless
         private bool clipping;
         private bool loadingApp = false;
         private IntPtr escReleased = IntPtr.Zero;
-        private readonly System.Windows.Forms.Timer clickTimer = new System.Windows.Forms.Timer { Interval = 30 };
+        private readonly Timer clickTimer = new Timer { Interval = 30 };
         private bool buttonWasUp = false;
         private readonly List<Control> themed = new List<Control>();
         private readonly List<ContextMenuStrip> menus = new List<ContextMenuStrip>();
@@ -334,9 +334,9 @@ namespace PvBorderless
             if (profiles.Items.Count > 0) profiles.SelectedIndex = 0;
             ActiveControl = windows;
 
-            Microsoft.Win32.SystemEvents.UserPreferenceChanged += OnSystemThemeChanged;
-            Microsoft.Win32.SystemEvents.DisplaySettingsChanged += OnDisplayChanged;
-            Microsoft.Win32.SystemEvents.PowerModeChanged += OnPowerModeChanged;
+            SystemEvents.UserPreferenceChanged += OnSystemThemeChanged;
+            SystemEvents.DisplaySettingsChanged += OnDisplayChanged;
+            SystemEvents.PowerModeChanged += OnPowerModeChanged;
             Program.EmergencyCleanup = EmergencyCleanup;
 
             fastTimer.Interval = 250;
@@ -658,7 +658,7 @@ namespace PvBorderless
             base.OnHandleCreated(e);
             Theme.ApplyTitleBar(Handle);
 
-            var failed = new System.Collections.Generic.List<String>();
+            var failed = new List<String>();
             var hotkeys = new[]
             {
                 Tuple.Create(HOTKEY_ID, Keys.B, "B"),
@@ -713,7 +713,7 @@ namespace PvBorderless
             {
                 // Pressing the mini hotkey while minis exist restores all of them, whatever window
                 // is in front. Otherwise it acts on the foreground window.
-                if (m.WParam.ToInt32() == MainForm.HOTKEY_MINI && minis.Count > 0)
+                if (m.WParam.ToInt32() == HOTKEY_MINI && minis.Count > 0)
                 {
                     foreach (IntPtr h in minis.ToList()) ToggleMini(h);
                     UpdateButtons();
@@ -732,14 +732,14 @@ namespace PvBorderless
                         else ApplyTo(h, KeyOfWindow(h));
                         UpdateButtons();
                     }
-                    else if (m.WParam.ToInt32() == MainForm.HOTKEY_MINI)
+                    else if (m.WParam.ToInt32() == HOTKEY_MINI)
                     {
                         ToggleMini(h);
                         UpdateButtons();
                     }
-                    else if (m.WParam.ToInt32() == MainForm.HOTKEY_BRIGHT) AdjustGamma(h, 0.1f);
-                    else if (m.WParam.ToInt32() == MainForm.HOTKEY_DARK) AdjustGamma(h, -0.1f);
-                    else if (m.WParam.ToInt32() == MainForm.HOTKEY_GAMMA_RESET) AdjustGamma(h, 0f);
+                    else if (m.WParam.ToInt32() == HOTKEY_BRIGHT) AdjustGamma(h, 0.1f);
+                    else if (m.WParam.ToInt32() == HOTKEY_DARK) AdjustGamma(h, -0.1f);
+                    else if (m.WParam.ToInt32() == HOTKEY_GAMMA_RESET) AdjustGamma(h, 0f);
                     else if (m.WParam.ToInt32() == HOTKEY_LOCK)
                     {
                         // 今の閉じ込め状態を反転する
@@ -817,9 +817,9 @@ namespace PvBorderless
                 posDirty = false;
                 SaveProfiles();
             }
-            Microsoft.Win32.SystemEvents.UserPreferenceChanged -= OnSystemThemeChanged;
-            Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= OnDisplayChanged;
-            Microsoft.Win32.SystemEvents.PowerModeChanged -= OnPowerModeChanged;
+            SystemEvents.UserPreferenceChanged -= OnSystemThemeChanged;
+            SystemEvents.DisplaySettingsChanged -= OnDisplayChanged;
+            SystemEvents.PowerModeChanged -= OnPowerModeChanged;
             // Ids 1 to 6 are exactly the HOTKEY_ constants registered in OnHandleCreated.
             for (int i = 1; i <= 6; i++) Native.UnregisterHotKey(Handle, i);
             winKeyHook.Uninstall();
@@ -844,7 +844,7 @@ namespace PvBorderless
             tray.Visible = false;
         }
 
-        protected override void SetVisibleCore(Boolean value)
+        protected override void SetVisibleCore(bool value)
         {
             // This creates the handle (and so registers the hotkeys) without ever showing the form
             // when it starts in the tray.
@@ -1560,7 +1560,7 @@ namespace PvBorderless
         // Windows キーを抑止する窓（小窓と手動で戻した窓は除く）
         IntPtr[] WinKeyBlockedWindows()
         {
-            System.Collections.Generic.List<IntPtr> list = new System.Collections.Generic.List<IntPtr>();
+            List<IntPtr> list = new List<IntPtr>();
             foreach (KeyValuePair<IntPtr, String> kv in exeOfWindow)
             {
                 Profile pr = ProfileOf(kv.Value);
