@@ -30,8 +30,8 @@ namespace PvBorderless
         private readonly Timer timer = new Timer();
         private readonly Timer fastTimer = new Timer();
         private readonly string profilePath = Paths.Of("profiles.txt");
-        private readonly String appSettingsPath = Paths.Of("settings.txt");
-        private readonly Dictionary<String, Profile> autoExes = new Dictionary<String, Profile>(StringComparer.OrdinalIgnoreCase);
+        private readonly string appSettingsPath = Paths.Of("settings.txt");
+        private readonly Dictionary<string, Profile> autoExes = new Dictionary<string, Profile>(StringComparer.OrdinalIgnoreCase);
         private readonly bool startInTray;
         private readonly Panel settings = new Panel();
         private readonly Label monitorLabel = new Label(), sizeLabel = new Label(), wLabel = new Label(), hLabel = new Label(), xLabel = new Label(), yLabel = new Label();
@@ -62,7 +62,7 @@ namespace PvBorderless
         private readonly HashSet<IntPtr> minis = new HashSet<IntPtr>();
         private readonly KeyboardHook winKeyHook = new KeyboardHook();
         private bool loadingSettings;
-        private readonly Dictionary<IntPtr, String> exeOfWindow = new Dictionary<IntPtr, String>();
+        private readonly Dictionary<IntPtr, string> exeOfWindow = new Dictionary<IntPtr, string>();
         private readonly Dictionary<IntPtr, bool> lockOverride = new Dictionary<IntPtr, bool>();
         private readonly Dictionary<IntPtr, Backdrop> backdrops = new Dictionary<IntPtr, Backdrop>();
         private readonly Dictionary<IntPtr, Scaler> scalers = new Dictionary<IntPtr, Scaler>();
@@ -80,7 +80,7 @@ namespace PvBorderless
         private bool syncing;
         private IntPtr lastCheckedFg = IntPtr.Zero;
         private IntPtr lastFgForHook = IntPtr.Zero;
-        Dictionary<int, String> pidPath = new Dictionary<int, String>();
+        Dictionary<int, string> pidPath = new Dictionary<int, string>();
         private string failedHotkeys;
         private readonly HashSet<IntPtr> rekeyChecked = new HashSet<IntPtr>();
         private readonly Dictionary<IntPtr, int> topRetryAt = new Dictionary<IntPtr, int>();
@@ -163,9 +163,9 @@ namespace PvBorderless
                     if (syncing) return;
                     string key = wnd != null ? KeyOf(wnd) : null;
                     if (key != null && autoExes.ContainsKey(key)
-                        && !string.Equals(profiles.SelectedItem as String, key, StringComparison.OrdinalIgnoreCase))
+                        && !string.Equals(profiles.SelectedItem as string, key, StringComparison.OrdinalIgnoreCase))
                         foreach (object o in profiles.Items)
-                            if (string.Equals((String)o, key, StringComparison.OrdinalIgnoreCase)) { profiles.SelectedItem = o; break; }
+                            if (string.Equals((string)o, key, StringComparison.OrdinalIgnoreCase)) { profiles.SelectedItem = o; break; }
                 };
             windows.MouseDoubleClick += (s, e) =>
                 {
@@ -349,7 +349,7 @@ namespace PvBorderless
             timer.Start();
         }
 
-        Card MakeCard(String title, String sub, Control body, Control headerRight, params Control[] buttons)
+        Card MakeCard(string title, string sub, Control body, Control headerRight, params Control[] buttons)
         {
             Card card = new Card { Dock = DockStyle.Fill };
             Panel head = new Panel { Dock = DockStyle.Top, Height = Theme.Px(56) };
@@ -598,7 +598,7 @@ namespace PvBorderless
                 }
                 // Mini windows are rebuilt as minis so they follow the new working area.
                 if (minis.Contains(h)) { MakeMini(h); continue; }
-                String exe;
+                string exe;
                 exeOfWindow.TryGetValue(h, out exe);
                 ApplyTo(h, exe);
             }
@@ -658,7 +658,7 @@ namespace PvBorderless
             base.OnHandleCreated(e);
             Theme.ApplyTitleBar(Handle);
 
-            var failed = new List<String>();
+            var failed = new List<string>();
             var hotkeys = new[]
             {
                 Tuple.Create(HOTKEY_ID, Keys.B, "B"),
@@ -681,11 +681,11 @@ namespace PvBorderless
             // window is first shown.
             if (failed.Count > 0 && startInTray)
             {
-                failedHotkeys = String.Join("、", failed);
+                failedHotkeys = string.Join("、", failed);
             }
             if (failed.Count > 0 && !startInTray)
                 BeginInvoke((Action)(() => MessageBox.Show(this,
-                    String.Join("、", failed) + " は他のアプリが使っているため、このツールでは使えません。",
+                    string.Join("、", failed) + " は他のアプリが使っているため、このツールでは使えません。",
                     Text, MessageBoxButtons.OK, MessageBoxIcon.Information)));
 
             winKeyHook.EscHeld = () =>
@@ -872,7 +872,7 @@ namespace PvBorderless
         }
 
         // 登録がパスならパスで、exe 名なら exe 名で引く
-        String KeyOf(String path, String exe)
+        string KeyOf(string path, string exe)
         {
             // A path key wins over a name key. The fallback returns the path when one is known, so
             // new registrations key by path.
@@ -881,15 +881,15 @@ namespace PvBorderless
             return path ?? exe;
         }
 
-        String KeyOf(WinItem w) { return KeyOf(w.Path, w.Exe); }
-        String KeyOfWindow(IntPtr h) { return KeyOf(Borderless.ExePath(h), Borderless.ExeName(h)); }
+        string KeyOf(WinItem w) { return KeyOf(w.Path, w.Exe); }
+        string KeyOfWindow(IntPtr h) { return KeyOf(Borderless.ExePath(h), Borderless.ExeName(h)); }
 
         /// <summary>
         /// Keys that contain a backslash are full paths. Any other key is a bare exe name.
         /// </summary>
         static bool IsPathKey(string key) { return key != null && key.IndexOf('\\') >= 0; }
 
-        Profile ProfileOf(String exe) { Profile p; return exe != null && autoExes.TryGetValue(exe, out p) ? p : null; }
+        Profile ProfileOf(string exe) { Profile p; return exe != null && autoExes.TryGetValue(exe, out p) ? p : null; }
 
         // プロファイルで選んだモニター。範囲外・切断済みなら全画面にしていたモニターへ戻す
         static Rectangle MonitorArea(IntPtr h, Profile pr)
@@ -954,7 +954,7 @@ namespace PvBorderless
         // 手動で戻した窓は自動では当て直さない
         void ManualRestore(IntPtr h) { if (RestoreWindow(h)) manualRestored.Add(h); }
 
-        void ApplyTo(IntPtr h, String exe, bool resetCount = true)
+        void ApplyTo(IntPtr h, string exe, bool resetCount = true)
         {
             if (!Native.IsWindow(h) || Native.IsHungAppWindow(h)) return;
             manualRestored.Remove(h);
@@ -1119,7 +1119,7 @@ namespace PvBorderless
         {
             bool ov;
             if (lockOverride.TryGetValue(h, out ov)) return ov;
-            String exe; exeOfWindow.TryGetValue(h, out exe);
+            string exe; exeOfWindow.TryGetValue(h, out exe);
             Profile pr = ProfileOf(exe);
             // A manual override always wins. Otherwise clipping follows the profile, except for
             // minis and for windows the user put back into windowed mode.
@@ -1128,7 +1128,7 @@ namespace PvBorderless
 
         static bool IsShell(IntPtr h)
         {
-            String cls = Borderless.ClassName(h);
+            string cls = Borderless.ClassName(h);
             return cls == "Shell_TrayWnd" || cls == "Shell_SecondaryTrayWnd" || cls == "Progman"
                 || cls == "WorkerW" || cls == "Windows.UI.Core.CoreWindow" || !Borderless.IsCandidate(h);
         }
@@ -1148,7 +1148,7 @@ namespace PvBorderless
         // 枠を外した登録ゲームは、選んだモニターの中に閉じ込める
         Rectangle? ClipArea(IntPtr h)
         {
-            String exe;
+            string exe;
             Profile pr = exeOfWindow.TryGetValue(h, out exe) ? ProfileOf(exe) : null;
             // Clipping is limited to the profile's monitor area only for registered, borderless
             // windows. In every other case the null area leaves the region to Borderless.Clip.
@@ -1178,7 +1178,7 @@ namespace PvBorderless
                 && !(Control.FromHandle(fg) is Form))
             {
                 lastCheckedFg = fg;
-                String key = KeyOfWindow(fg);
+                string key = KeyOfWindow(fg);
                 Profile fgProfile;
                 if (autoExes.TryGetValue(key, out fgProfile))
                 {
@@ -1220,7 +1220,7 @@ namespace PvBorderless
                 }
             }
 
-            String fgExe;
+            string fgExe;
             Profile pr = fg != IntPtr.Zero && exeOfWindow.TryGetValue(fg, out fgExe) ? ProfileOf(fgExe) : null;
             Point cur = Cursor.Position;
             if (cur != lastCursor)
@@ -1328,7 +1328,7 @@ namespace PvBorderless
             // The pid-to-path cache is filled on first sight and cleared only when the pid leaves
             // the muted set below. This avoids a process query on every 250 ms tick.
             if (fgPid > 0 && !pidPath.ContainsKey(fgPid)) pidPath[fgPid] = Borderless.ExePathOfPid(fgPid);
-            String fgPath = PathOfPid(fgPid);
+            string fgPath = PathOfPid(fgPid);
             // When the foreground is one of this program's own backdrop or scaler windows, the
             // game is effectively in front, so nothing is muted.
             bool fgIsOurs = Control.FromHandle(fg) is Backdrop || Control.FromHandle(fg) is Scaler;
@@ -1341,10 +1341,10 @@ namespace PvBorderless
                 if (pid <= 0) continue;
                 Profile mp = ProfileOf(kv.Value);
                 if (!pidPath.ContainsKey(pid)) pidPath[pid] = Borderless.ExePathOfPid(pid);
-                String path = PathOfPid(pid);
+                string path = PathOfPid(pid);
                 // Comparing full exe paths keeps a game with several processes (a launcher plus
                 // the game, for example) audible while any of its processes is in front.
-                bool sameExe = path != null && String.Equals(path, fgPath, StringComparison.OrdinalIgnoreCase);
+                bool sameExe = path != null && string.Equals(path, fgPath, StringComparison.OrdinalIgnoreCase);
                 // A mini window is never muted, even when it is in the background, because it is
                 // meant to be watched while other windows are used.
                 bool mute = mp != null && mp.MuteInBackground && pid != fgPid && !sameExe && !fgIsOurs;
@@ -1416,7 +1416,7 @@ namespace PvBorderless
                 if (w.Title == "PV Borderless Backdrop" || w.Title == "PV Borderless Scaler") continue;
                 if (w.Path != null)
                 {
-                    String old;
+                    string old;
                     // The first path seen for an exe name is kept as long as the file still
                     // exists.
                     if (!IconCache.PathOfExe.TryGetValue(w.Exe, out old) || !File.Exists(old)) IconCache.PathOfExe[w.Exe] = w.Path;
@@ -1434,7 +1434,7 @@ namespace PvBorderless
         {
             var w = SelectedWindow();
             if (w == null || w.Exe == "?") return;
-            String key = KeyOf(w);
+            string key = KeyOf(w);
             if (!autoExes.ContainsKey(key))
             {
                 autoExes[key] = new Profile { Exe = key };
@@ -1448,12 +1448,12 @@ namespace PvBorderless
 
         void RemoveProfile()
         {
-            String key = profiles.SelectedItem as String;
+            string key = profiles.SelectedItem as string;
             if (key == null) return;
             // Removing a registration puts its borderless windows back first. Hung windows are
             // left alone.
             foreach (var kv in exeOfWindow.ToList())
-                if (String.Equals(kv.Value, key, StringComparison.OrdinalIgnoreCase) && Borderless.IsApplied(kv.Key) && !Native.IsHungAppWindow(kv.Key))
+                if (string.Equals(kv.Value, key, StringComparison.OrdinalIgnoreCase) && Borderless.IsApplied(kv.Key) && !Native.IsHungAppWindow(kv.Key))
                     RestoreWindow(kv.Key);
             int index = profiles.SelectedIndex;
             autoExes.Remove(key);
@@ -1466,16 +1466,16 @@ namespace PvBorderless
             UpdateButtons();
         }
 
-        String PathOfSelectedProfile()
+        string PathOfSelectedProfile()
         {
-            String key = profiles.SelectedItem as String;
+            string key = profiles.SelectedItem as string;
             if (IsPathKey(key)) return File.Exists(key) ? key : null;
-            String path;
+            string path;
             if (key == null || !IconCache.PathOfExe.TryGetValue(key, out path) || !File.Exists(path)) return null;
             return path;
         }
 
-        static void OpenFileLocation(String path)
+        static void OpenFileLocation(string path)
         {
             if (path == null || !File.Exists(path)) return;
             try
@@ -1521,20 +1521,20 @@ namespace PvBorderless
 
         void LaunchSelectedProfile()
         {
-            String key = profiles.SelectedItem as String;
+            string key = profiles.SelectedItem as string;
             if (key == null) return;
             // もう動いていれば前に出すだけ
             foreach (var kv in exeOfWindow)
-                if (String.Equals(kv.Value, key, StringComparison.OrdinalIgnoreCase) && Native.IsWindow(kv.Key))
+                if (string.Equals(kv.Value, key, StringComparison.OrdinalIgnoreCase) && Native.IsWindow(kv.Key))
                 {
                     if (Native.IsIconic(kv.Key)) Native.ShowWindow(kv.Key, Native.SW_RESTORE);
                     Native.SetForegroundWindow(kv.Key);
                     return;
                 }
-            String path = PathOfSelectedProfile();
+            string path = PathOfSelectedProfile();
             if (path == null)
             {
-                String known = null;
+                string known = null;
                 if (IsPathKey(key)) known = key;
                 else IconCache.PathOfExe.TryGetValue(key, out known);
                 MessageBox.Show(this, known != null
@@ -1561,7 +1561,7 @@ namespace PvBorderless
         IntPtr[] WinKeyBlockedWindows()
         {
             List<IntPtr> list = new List<IntPtr>();
-            foreach (KeyValuePair<IntPtr, String> kv in exeOfWindow)
+            foreach (KeyValuePair<IntPtr, string> kv in exeOfWindow)
             {
                 Profile pr = ProfileOf(kv.Value);
                 if (pr != null && pr.DisableWinKey && !minis.Contains(kv.Key)
@@ -1620,11 +1620,11 @@ namespace PvBorderless
         void LoadAppSettings()
         {
             loadingApp = true;
-            var kv = new Dictionary<String, String>();
+            var kv = new Dictionary<string, string>();
             try
             {
                 if (File.Exists(appSettingsPath))
-                    foreach (String line in File.ReadAllLines(appSettingsPath, Encoding.UTF8))
+                    foreach (string line in File.ReadAllLines(appSettingsPath, Encoding.UTF8))
                     {
                         int i = line.IndexOf('=');
                         if (i > 0) kv[line.Substring(0, i)] = line.Substring(i + 1);
@@ -1632,7 +1632,7 @@ namespace PvBorderless
             }
             catch { appSettingsUnread = true; }
             int v;
-            String s;
+            string s;
             // Values read from the file are clamped to the ranges of the controls. Missing or
             // unparsable values use the defaults (size "normal", bottom-right corner, 100%
             // opacity). Esc release and keep-awake are on unless they are set to "0".
@@ -1675,7 +1675,7 @@ namespace PvBorderless
             if (!minis.Contains(h)) { MakeMini(h); return; }
 
             if (!RestoreWindow(h)) return;
-            String exe;
+            string exe;
             Profile pr = exeOfWindow.TryGetValue(h, out exe) ? ProfileOf(exe) : null;
             if (pr != null && pr.Borderless) ApplyTo(h, exe);
         }
@@ -1727,7 +1727,7 @@ namespace PvBorderless
 
         void LoadProfileSettings()
         {
-            Profile pr = ProfileOf(profiles.SelectedItem as String);
+            Profile pr = ProfileOf(profiles.SelectedItem as string);
             if (pr == null) { settings.Visible = false; return; }
             loadingSettings = true;
 
@@ -1774,7 +1774,7 @@ namespace PvBorderless
             // Loading a profile into the controls fires their change events. This guard keeps
             // those events from saving partial values back.
             if (loadingSettings) return;
-            String exe = profiles.SelectedItem as String;
+            string exe = profiles.SelectedItem as string;
             Profile pr = ProfileOf(exe);
             if (pr == null) return;
             MonitorChoice mc = monitorBox.SelectedItem as MonitorChoice;
@@ -1795,17 +1795,17 @@ namespace PvBorderless
             // waiting for the 2 second tick.
             if (wasBorderless && !pr.Borderless)
                 foreach (var kv in exeOfWindow.ToList())
-                    if (String.Equals(kv.Value, exe, StringComparison.OrdinalIgnoreCase)) RestoreWindow(kv.Key);
+                    if (string.Equals(kv.Value, exe, StringComparison.OrdinalIgnoreCase)) RestoreWindow(kv.Key);
             // 枠を外す設定にした窓は、その場で当てる
             if (!wasBorderless && pr.Borderless)
                 foreach (var kv in exeOfWindow.ToList())
-                    if (String.Equals(kv.Value, exe, StringComparison.OrdinalIgnoreCase) && Native.IsWindow(kv.Key) && !minis.Contains(kv.Key))
+                    if (string.Equals(kv.Value, exe, StringComparison.OrdinalIgnoreCase) && Native.IsWindow(kv.Key) && !minis.Contains(kv.Key))
                         TryAutoApply(kv.Key, exe, pr);
             SaveProfiles();
             LayoutSettings();
             // 変えたプロファイルの窓はその場で反映する
             foreach (var kv in exeOfWindow.ToList())
-                if (pr.Borderless && String.Equals(kv.Value, exe, StringComparison.OrdinalIgnoreCase)
+                if (pr.Borderless && string.Equals(kv.Value, exe, StringComparison.OrdinalIgnoreCase)
                     && Borderless.IsApplied(kv.Key) && !minis.Contains(kv.Key))
                 {
                     lockOverride.Remove(kv.Key);
@@ -1821,13 +1821,13 @@ namespace PvBorderless
         {
             if (!File.Exists(profilePath)) return;
 
-            String[] lines;
+            string[] lines;
             try { lines = File.ReadAllLines(profilePath, Encoding.UTF8); }
             catch { profilesUnread = true; return; }
 
-            foreach (String line in lines)
+            foreach (string line in lines)
             {
-                String actualPath;
+                string actualPath;
                 Profile pr = Profile.Parse(line, out actualPath);
                 // Blank keys and duplicates are skipped. The first line for a key wins.
                 if (pr.Exe.Length == 0 || autoExes.ContainsKey(pr.Exe)) continue;
@@ -1909,7 +1909,7 @@ namespace PvBorderless
                 if (Native.IsIconic(h) || !Native.IsWindowVisible(h) || !Borderless.Responsive(h)) continue;
                 if (Borderless.ExclusiveFullscreen()) continue;
                 pendingReapply.Remove(h);
-                String exe; exeOfWindow.TryGetValue(h, out exe);
+                string exe; exeOfWindow.TryGetValue(h, out exe);
                 if (minis.Contains(h)) MakeMini(h); else ApplyTo(h, exe);
             }
 
@@ -1932,7 +1932,7 @@ namespace PvBorderless
             }
             foreach (WinItem w in all)
             {
-                String key = KeyOf(w);
+                string key = KeyOf(w);
                 if (!autoExes.ContainsKey(key)) continue;
                 IntPtr cur;
                 if (!keyMain.TryGetValue(key, out cur) || Area(w.Handle) > Area(cur))
@@ -1941,7 +1941,7 @@ namespace PvBorderless
 
             foreach (WinItem w in all)
             {
-                String key = KeyOf(w);
+                string key = KeyOf(w);
                 // Rekey is tried only once per window handle. Each try touches the file system.
                 if (!autoExes.ContainsKey(key) && rekeyChecked.Add(w.Handle))
                 {
@@ -1952,7 +1952,7 @@ namespace PvBorderless
                 exeOfWindow[w.Handle] = key;
                 if (!IsPathKey(key) && w.Path != null)
                 {
-                    String old;
+                    string old;
                     // Remembering where a name-keyed exe lives marks the profile file as dirty,
                     // because the path is stored with the profile.
                     if (!IconCache.PathOfExe.TryGetValue(w.Exe, out old) || !File.Exists(old))
@@ -1986,23 +1986,23 @@ namespace PvBorderless
 
         // 登録したパスにもう無い exe が、同じ名前のフォルダの同じ名前の exe として動いていたら、
         // 候補が 1 つだけのときに限り、登録をそのパスへ付け替える
-        String Rekey(WinItem w)
+        string Rekey(WinItem w)
         {
             if (w.Path == null) return null;
-            String folder = Path.GetFileName(Path.GetDirectoryName(w.Path) ?? "");
+            string folder = Path.GetFileName(Path.GetDirectoryName(w.Path) ?? "");
 
-            var found = new List<String>();
-            foreach (String k in autoExes.Keys.ToList())
+            var found = new List<string>();
+            foreach (string k in autoExes.Keys.ToList())
             {
                 try
                 {
-                    if (!IsPathKey(k) || !String.Equals(Path.GetFileName(k), w.Exe, StringComparison.OrdinalIgnoreCase)) continue;
-                    String root = Path.GetPathRoot(k);
+                    if (!IsPathKey(k) || !string.Equals(Path.GetFileName(k), w.Exe, StringComparison.OrdinalIgnoreCase)) continue;
+                    string root = Path.GetPathRoot(k);
                     // A registered path on a drive that is not present right now (unplugged, for
                     // example) is not treated as moved.
-                    if (String.IsNullOrEmpty(root) || !Directory.Exists(root)) continue;     // そのドライブはいま無い
+                    if (string.IsNullOrEmpty(root) || !Directory.Exists(root)) continue;     // そのドライブはいま無い
                     if (File.Exists(k)) continue;                                             // 正しく残っている
-                    if (!String.Equals(Path.GetFileName(Path.GetDirectoryName(k) ?? ""), folder, StringComparison.OrdinalIgnoreCase)) continue;
+                    if (!string.Equals(Path.GetFileName(Path.GetDirectoryName(k) ?? ""), folder, StringComparison.OrdinalIgnoreCase)) continue;
                     found.Add(k);
                 }
                 catch { }
@@ -2010,7 +2010,7 @@ namespace PvBorderless
             // With zero or several matching old paths the choice would be a guess, so nothing is
             // re-keyed.
             if (found.Count != 1) return null;
-            String oldKey = found[0];
+            string oldKey = found[0];
 
             Profile pr = autoExes[oldKey];
             autoExes.Remove(oldKey);
@@ -2023,7 +2023,7 @@ namespace PvBorderless
             if (i >= 0) profiles.Items[i] = w.Path;
 
             foreach (var kv in exeOfWindow.ToList())
-                if (String.Equals(kv.Value, oldKey, StringComparison.OrdinalIgnoreCase)) exeOfWindow[kv.Key] = w.Path;
+                if (string.Equals(kv.Value, oldKey, StringComparison.OrdinalIgnoreCase)) exeOfWindow[kv.Key] = w.Path;
 
             SaveProfiles();
             return w.Path;
@@ -2032,12 +2032,12 @@ namespace PvBorderless
         // 初期化の遅いエンジン（Unreal・GameMaker）は少し待ってから当てる
         static bool NeedsDelay(IntPtr h)
         {
-            String cls = Borderless.ClassName(h);
+            string cls = Borderless.ClassName(h);
             return cls.IndexOf("unreal", StringComparison.OrdinalIgnoreCase) >= 0
                    || cls.IndexOf("YYGameMakerYY", StringComparison.Ordinal) >= 0;
         }
 
-        bool TryAutoApply(IntPtr h, String exe, Profile pr, IntPtr mainOfPid = default(IntPtr))
+        bool TryAutoApply(IntPtr h, string exe, Profile pr, IntPtr mainOfPid = default(IntPtr))
         {
             // 手動で戻した窓・権限で断られた窓には当てない
             if (manualRestored.Contains(h) || Borderless.Denied.Contains(h)) return false;
@@ -2125,7 +2125,7 @@ namespace PvBorderless
         bool GameInFront()
         {
             IntPtr fg = Native.GetForegroundWindow();
-            String exe;
+            string exe;
             return fg != IntPtr.Zero && exeOfWindow.TryGetValue(fg, out exe) && ProfileOf(exe) != null && !Native.IsIconic(fg);
         }
 
@@ -2147,7 +2147,7 @@ namespace PvBorderless
         // 登録したゲームの明るさはプロファイルに、ほかの窓はこのセッションの間だけ覚える
         float GammaOf(IntPtr h)
         {
-            String exe; Profile pr1 = exeOfWindow.TryGetValue(h, out exe) ? ProfileOf(exe) : null;
+            string exe; Profile pr1 = exeOfWindow.TryGetValue(h, out exe) ? ProfileOf(exe) : null;
             if (pr1 != null) return pr1.Gamma;
             float g; return sessionGamma.TryGetValue(h, out g) ? g : 1f;
         }
@@ -2158,7 +2158,7 @@ namespace PvBorderless
             // Steps are 0.1, rounded to 2 decimals so float errors do not build up, and kept
             // between 0.5 and 2.5. For example, 2.45 + 0.1 becomes 2.5. A delta of 0 resets to 1.
             float next = delta == 0f ? 1f : Math.Max(0.5f, Math.Min(2.5f, (float)Math.Round(GammaOf(h) + delta, 2)));
-            String exe; Profile pr = exeOfWindow.TryGetValue(h, out exe) ? ProfileOf(exe) : null;
+            string exe; Profile pr = exeOfWindow.TryGetValue(h, out exe) ? ProfileOf(exe) : null;
             // A registered game keeps its brightness in its profile. Any other window keeps it
             // only while the window exists.
             if (pr != null) { pr.Gamma = next; SaveProfiles(); }
@@ -2168,8 +2168,8 @@ namespace PvBorderless
 
         class MonitorChoice
         {
-            public String Device;
-            public String Label;
+            public string Device;
+            public string Label;
             public override string ToString() { return Label; }
         }
     }
