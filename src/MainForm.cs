@@ -12,7 +12,7 @@ namespace PvBorderless
 {
     class MainForm : Form
     {
-        private const int HOTKEY_ID = 1;
+        private const int HOTKEY_BORDERLESS = 1;
         private const int HOTKEY_LOCK = 2;
         private const int HOTKEY_MINI = 3;
         private const int HOTKEY_BRIGHT = 4;
@@ -661,7 +661,7 @@ namespace PvBorderless
             var failed = new List<string>();
             var hotkeys = new[]
             {
-                Tuple.Create(HOTKEY_ID, Keys.B, "B"),
+                Tuple.Create(HOTKEY_BORDERLESS, Keys.B, "B"),
                 Tuple.Create(HOTKEY_LOCK, Keys.L, "L"),
                 Tuple.Create(HOTKEY_MINI, Keys.O, "O"),
                 Tuple.Create(HOTKEY_BRIGHT, Keys.PageUp, "PageUp"),
@@ -726,7 +726,7 @@ namespace PvBorderless
                 if (h != IntPtr.Zero && Borderless.ProcessId(h) != Borderless.SelfPid
                     && Borderless.Responsive(h) && !IsShell(h))
                 {
-                    if (m.WParam.ToInt32() == HOTKEY_ID)
+                    if (m.WParam.ToInt32() == HOTKEY_BORDERLESS)
                     {
                         if (Borderless.IsApplied(h)) ManualRestore(h);
                         else ApplyTo(h, KeyOfWindow(h));
