@@ -117,9 +117,8 @@ namespace PvBorderless
             // Topmost only when asked; otherwise drop to non-topmost, unless the window was topmost
             // already, in which case its z-order is left alone.
             bool wasTopMost = (SavedStates[h].ExStyle & Native.WS_EX_TOPMOST) != 0;
-            // -1 is HWND_TOPMOST and -2 is HWND_NOTOPMOST; zero together with SWP_NOZORDER leaves
-            // the z-order as it is.
-            var after = topmost ? (IntPtr)(-1) : (wasTopMost ? IntPtr.Zero : (IntPtr)(-2));
+            // Zero together with SWP_NOZORDER leaves the z-order as it is.
+            var after = topmost ? new IntPtr(Native.HWND_TOPMOST) : (wasTopMost ? IntPtr.Zero : new IntPtr(Native.HWND_NOTOPMOST));
             // SWP_FRAMECHANGED makes the window recompute its non-client area with the new styles.
             uint swFlags = Native.SWP_NOSENDCHANGING | Native.SWP_FRAMECHANGED | Native.SWP_NOACTIVATE | Native.SWP_NOOWNERZORDER;
             if (after == IntPtr.Zero) swFlags |= Native.SWP_NOZORDER;
@@ -157,7 +156,7 @@ namespace PvBorderless
                 // A minimized window keeps being minimized; its placement is edited directly so that it
                 // comes back at the saved rect once the user restores it.
                 if ((s.ExStyle & Native.WS_EX_TOPMOST) == 0)
-                    Native.SetWindowPos(h, (IntPtr)(-2), 0, 0, 0, 0,
+                    Native.SetWindowPos(h, new IntPtr(Native.HWND_NOTOPMOST), 0, 0, 0, 0,
                                         Native.SWP_NOMOVE | Native.SWP_NOSIZE | Native.SWP_NOACTIVATE);
                 var wp = new Native.WINDOWPLACEMENT { length = Marshal.SizeOf(typeof(Native.WINDOWPLACEMENT)) };
                 if (Native.GetWindowPlacement(h, ref wp))
@@ -178,7 +177,7 @@ namespace PvBorderless
                 return true;
             }
             bool wasTopMost = (s.ExStyle & Native.WS_EX_TOPMOST) != 0;
-            Native.SetWindowPos(h, wasTopMost ? (IntPtr)(-1) : (IntPtr)(-2),
+            Native.SetWindowPos(h, new IntPtr(wasTopMost ? Native.HWND_TOPMOST : Native.HWND_NOTOPMOST),
                                 r.Left, r.Top, r.Right - r.Left, r.Bottom - r.Top,
                                 Native.SWP_FRAMECHANGED | Native.SWP_NOACTIVATE | Native.SWP_NOOWNERZORDER);
             return true;

@@ -820,8 +820,8 @@ namespace PvBorderless
             SystemEvents.UserPreferenceChanged -= OnSystemThemeChanged;
             SystemEvents.DisplaySettingsChanged -= OnDisplayChanged;
             SystemEvents.PowerModeChanged -= OnPowerModeChanged;
-            // Ids 1 to 6 are exactly the HOTKEY_ constants registered in OnHandleCreated.
-            for (int i = 1; i <= 6; i++) Native.UnregisterHotKey(Handle, i);
+            // The ids run from the first to the last HOTKEY_ constant registered in OnHandleCreated.
+            for (int i = HOTKEY_BORDERLESS; i <= HOTKEY_GAMMA_RESET; i++) Native.UnregisterHotKey(Handle, i);
             winKeyHook.Uninstall();
             fastTimer.Stop();
             clickTimer.Stop();
@@ -1140,7 +1140,7 @@ namespace PvBorderless
                 Native.SWP_NOMOVE | Native.SWP_NOSIZE | Native.SWP_NOACTIVATE);
             // The game is placed directly after a non-topmost foreground window. Dropping topmost
             // would otherwise leave the game above the window the user just switched to.
-            if (fg != IntPtr.Zero && fg != h && (Native.GetWindowLong(fg, Native.GWL_EXSTYLE) & 0x8) == 0)   // WS_EX_TOPMOST
+            if (fg != IntPtr.Zero && fg != h && (Native.GetWindowLong(fg, Native.GWL_EXSTYLE) & Native.WS_EX_TOPMOST) == 0)
                 Native.SetWindowPos(h, fg, 0, 0, 0, 0,
                     Native.SWP_NOMOVE | Native.SWP_NOSIZE | Native.SWP_NOACTIVATE);
         }
@@ -1174,7 +1174,7 @@ namespace PvBorderless
             // 前に出た登録ゲームの窓は、定期検査を待たずに当てる
             if (fg != IntPtr.Zero && fg != lastCheckedFg && fg != Handle && !exeOfWindow.ContainsKey(fg)
                 && autoExes.Count > 0 && Borderless.IsCandidate(fg)
-                && Native.GetWindow(fg, 4) == IntPtr.Zero   // GW_OWNER：持ち主のいる窓は除く
+                && Native.GetWindow(fg, Native.GW_OWNER) == IntPtr.Zero   // 持ち主のいる窓は除く
                 && !(Control.FromHandle(fg) is Form))
             {
                 lastCheckedFg = fg;
@@ -1314,11 +1314,11 @@ namespace PvBorderless
                     kv.Value.Show();
                     kv.Value.KeepBehindGame();
                 }
-                // 0x8 is WS_EX_TOPMOST. A backdrop must never be topmost when its game is not, or
+                // A backdrop must never be topmost when its game is not, or
                 // it would cover the game. It is also pushed directly behind the game whenever the
                 // game is in front or the two topmost states differ.
-                bool gameTop = (Native.GetWindowLong(kv.Key, Native.GWL_EXSTYLE) & 0x8) != 0;   // WS_EX_TOPMOST
-                bool backTop = (Native.GetWindowLong(kv.Value.Handle, Native.GWL_EXSTYLE) & 0x8) != 0;
+                bool gameTop = (Native.GetWindowLong(kv.Key, Native.GWL_EXSTYLE) & Native.WS_EX_TOPMOST) != 0;
+                bool backTop = (Native.GetWindowLong(kv.Value.Handle, Native.GWL_EXSTYLE) & Native.WS_EX_TOPMOST) != 0;
                 if (backTop && !gameTop) Native.SetWindowPos(kv.Value.Handle, new IntPtr(Native.HWND_NOTOPMOST), 0, 0, 0, 0, Native.SWP_NOMOVE | Native.SWP_NOSIZE | Native.SWP_NOACTIVATE);
                 if (fg == kv.Key || backTop != gameTop) kv.Value.KeepBehindGame();
             }
