@@ -330,13 +330,12 @@ namespace PvBorderless
         {
             var list = new List<WinItem>();
             var seen = new HashSet<IntPtr>();             // prune the cache to windows still alive
-            int self = SelfPid;
             Native.EnumWindows((h, l) =>
             {
                 if (!IsCandidate(h)) return true;
                 Native.GetWindowThreadProcessId(h, out uint pid);
-                if (pid == self) return true;            // don't list our own window
-                var title = new StringBuilder(Title(h)); // read the title fresh — it can change at any time
+                if (pid == SelfPid) return true;          // don't list our own window
+                string title = Title(h);                  // read the title fresh — it can change at any time
 
                 string path, exe;
                 // A cached entry is reused only while the window still belongs to the same pid.
@@ -351,8 +350,8 @@ namespace PvBorderless
                 }
                 seen.Add(h);
                 // The desktop's "window" is the Progman class, titled "Program Manager" — never offered.
-                if (exe == "explorer.exe" && title.ToString() == "Program Manager") return true;
-                list.Add(new WinItem { Handle = h, Title = title.ToString(), Exe = exe, Path = path });
+                if (exe == "explorer.exe" && title == "Program Manager") return true;
+                list.Add(new WinItem { Handle = h, Title = title, Exe = exe, Path = path });
                 return true;
             }, IntPtr.Zero);
             // Cache entries for windows not seen in this pass are removed, so closed handles do

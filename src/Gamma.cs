@@ -26,7 +26,7 @@ namespace PvBorderless
         {
             // A device never touched counts as gamma 1, so Set(d, 1) on an untouched monitor does
             // nothing.
-            current.TryGetValue(device, out float prev); if (!current.ContainsKey(device)) prev = 1;
+            if (!current.TryGetValue(device, out float prev)) prev = 1;
             // NaN marks a failed restore; NaN never compares equal, so such a device is always
             // retried.
             if (!float.IsNaN(prev) && Math.Abs(prev - g) < 0.001f) return;                 // already applied

@@ -39,7 +39,7 @@ namespace PvBorderless
                 proc = Callback;
                 // PeekMessage forces the message queue to exist before threadId is published, so a
                 // PostThreadMessage from Refresh or Uninstall cannot be lost.
-                Native.PeekMessage(out var init, IntPtr.Zero, 0, 0, 0);   // create the thread's queue first
+                Native.PeekMessage(out _, IntPtr.Zero, 0, 0, 0);   // create the thread's queue first
                 threadId = Native.GetCurrentThreadId();
 
                 while (Native.GetMessage(out var m, IntPtr.Zero, 0, 0) > 0)
@@ -107,7 +107,7 @@ namespace PvBorderless
                         if (escDown && now - escLast > 1500) escDown = false;   // stale state if a key-up was lost
                         escLast = now;
                         if (!escDown) { escDown = true; escStart = now; escFired = false; }
-                        else if (!escFired && Environment.TickCount - escStart >= 1000) { escFired = true; try { EscHeld(); } catch { } }
+                        else if (!escFired && now - escStart >= 1000) { escFired = true; try { EscHeld(); } catch { } }
                     }
                     else escDown = false;
                 }

@@ -154,7 +154,7 @@ namespace PvBorderless
                     IntPtr wh = ((WinItem)o).Handle;
                     if (minis.Contains(wh)) return "小窓";
                     if (scalers.ContainsKey(wh)) return "拡大中";
-                    return Borderless.IsApplied(wh) ? "ボーダーレス" : (string)null;
+                    return Borderless.IsApplied(wh) ? "ボーダーレス" : null;
                 };
             windows.SelectedIndexChanged += (s, e) =>
                 {
@@ -2131,7 +2131,7 @@ namespace PvBorderless
 
         int RunningGames()
         {
-            return exeOfWindow.Select(kv => kv).Where(kv => ProfileOf(kv.Value) != null && Native.IsWindow(kv.Key)).Count();
+            return exeOfWindow.Where(kv => ProfileOf(kv.Value) != null && Native.IsWindow(kv.Key)).Count();
         }
 
         void KeepAwake(bool on)
