@@ -586,7 +586,6 @@ namespace PvBorderless
                 return;
             }
 
-            Gamma.Forget();
             foreach (IntPtr h in Borderless.SavedStates.Keys.ToList())
             {
                 if (!Native.IsWindow(h)) continue;
