@@ -259,7 +259,7 @@ namespace PvBorderless
             string p = ExePath(h);
             if (p != null) return Path.GetFileName(p);
             Native.GetWindowThreadProcessId(h, out uint pid);
-            try { using (var p2 = Process.GetProcessById((int)pid)) return p2.ProcessName + ".exe"; }
+            try { using (var proc = Process.GetProcessById((int)pid)) return proc.ProcessName + ".exe"; }
             catch { return "?"; }
         }
 

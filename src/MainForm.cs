@@ -295,22 +295,22 @@ namespace PvBorderless
             bottom.Controls.Add(startup);
             bottom.Controls.Add(hint);
 
-            var game = new TableLayoutPanel
+            var columns = new TableLayoutPanel
             {
                 Dock = DockStyle.Fill,
                 ColumnCount = 2,
                 RowCount = 1,
                 Padding = new Padding(0, 0, 0, Theme.Px(12))
             };
-            game.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 55f));
-            game.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 45f));
-            game.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+            columns.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 55f));
+            columns.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 45f));
+            columns.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
             left.Margin = new Padding(0, 0, Theme.Px(6), 0);
             right.Margin = new Padding(Theme.Px(6), 0, 0, 0);
-            game.Controls.Add(left, 0, 0);
-            game.Controls.Add(right, 1, 0);
+            columns.Controls.Add(left, 0, 0);
+            columns.Controls.Add(right, 1, 0);
 
-            Controls.Add(game);
+            Controls.Add(columns);
             Controls.Add(bottom);
             Controls.Add(header);
 
@@ -2077,8 +2077,8 @@ namespace PvBorderless
             reapplyCount[h] = count + 1;
             // The client size is recorded again here because the game may have changed its own
             // resolution when it restored its frame.
-            Size cl0 = Borderless.ClientOnScreen(h).Size;
-            if (cl0.Width > 0 && cl0.Height > 0) originalClient[h] = cl0;
+            Size cl = Borderless.ClientOnScreen(h).Size;
+            if (cl.Width > 0 && cl.Height > 0) originalClient[h] = cl;
             ApplyTo(h, exe, false);
             return true;
         }
@@ -2146,8 +2146,8 @@ namespace PvBorderless
         // 登録したゲームの明るさはプロファイルに、ほかの窓はこのセッションの間だけ覚える
         float GammaOf(IntPtr h)
         {
-            string exe; Profile pr1 = exeOfWindow.TryGetValue(h, out exe) ? ProfileOf(exe) : null;
-            if (pr1 != null) return pr1.Gamma;
+            string exe; Profile pr = exeOfWindow.TryGetValue(h, out exe) ? ProfileOf(exe) : null;
+            if (pr != null) return pr.Gamma;
             float g; return sessionGamma.TryGetValue(h, out g) ? g : 1f;
         }
 
