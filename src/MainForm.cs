@@ -511,8 +511,7 @@ namespace PvBorderless
             foreach (Control c in cs)
             {
                 themed.Add(c);
-                Control cc = c;
-                c.HandleCreated += (s, e) => ThemeControl(cc);
+                c.HandleCreated += (s, e) => ThemeControl(c);
             }
         }
 
