@@ -1,7 +1,7 @@
 /* win32.c: a plain stand-in for the Windows API (user32, gdi32, kernel32, dwmapi, uxtheme, shell32
  * and ole32's Core Audio). Windows is the host these machines lack; built as libpvbwin32.so and mapped
  * by the Mono dllmap in PvBorderless.exe.config, it lets the program run unchanged under Mono and keeps
- * every effect in the desktop file named by PVB_DESKTOP (format: desktop.txt and issue 3). Failing calls
+ * every effect in the desktop file named by PVB_DESKTOP (format: the head of desktop.txt). Failing calls
  * put the Windows error code in errno, where Mono reads the last error. */
 #define _GNU_SOURCE
 #include <ctype.h>
